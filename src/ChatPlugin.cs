@@ -1,0 +1,111 @@
+using ChatManagerShared;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ChatTelegram
+{
+    public class ChatPlugin : IPlugin
+    {
+        public readonly Account Account;
+        /// <summary>
+        /// Static, so every plugin instance shares one session per account, keyed by the account Id
+        /// as a string.
+        /// </summary>
+        public static Dictionary<String, Telegram> lstTele = new Dictionary<String, Telegram>();
+        /// <summary>
+        /// Holds whichever session the last Stop, Delete or UpdateBot call looked up.
+        /// </summary>
+        public Telegram _Tele;
+        public ChatPlugin(Account account)
+        {
+            Account = account;
+        }
+
+        public string Name()
+        {
+            return Account.Name;
+        }
+
+        /// <summary>
+        /// A session already stored for the account is kept, but the new Telegram built here is the
+        /// one started, so the stored entry and the running one can differ.
+        /// </summary>
+        public void Start(string olxSession)
+        {
+            Telegram x = new Telegram();
+            ChatM.ChatSessions Session = JsonConvert.DeserializeObject<ChatM.ChatSessions>(olxSession);
+            bool iss = lstTele.ContainsKey(Session.account.Id + "");
+            // Registers only the first session seen for an account Id.
+            if (!iss) lstTele.Add(Session.account.Id + "", x);
+            x.Start(Session.account, olxSession);
+        }
+        /// <summary>
+        /// Acts only when the JSON parses, the Id exists in ChatM.Accounts and a session was
+        /// registered for it; otherwise it does nothing, silently.
+        /// </summary>
+        public void Stop(String akun)
+        {
+            Account akunFix = JsonConvert.DeserializeObject<Account>(akun);
+            if (akunFix != null)
+            {
+                // Passes the entry from ChatM.Accounts, not the deserialized copy, so the session
+                // sees the current account state.
+                Account acc = ChatM.Accounts.Where(x => x.Id == akunFix.Id).FirstOrDefault();
+                if (acc != null)
+                {
+                    bool iss = lstTele.ContainsKey(akunFix.Id + "");
+                    if (iss)
+                    {
+                        _Tele = lstTele[akunFix.Id + ""];
+                        _Tele.Stop(acc);
+                    }
+                }
+
+            }
+        }
+        /// <summary>
+        /// Same lookup chain as Stop; an unknown account or one never started is ignored.
+        /// </summary>
+        public void Delete(String akun)
+        {
+            Account akunFix = JsonConvert.DeserializeObject<Account>(akun);
+            if (akunFix != null)
+            {
+                Account acc = ChatM.Accounts.Where(x => x.Id == akunFix.Id).FirstOrDefault();
+                if (acc != null)
+                {
+                    bool iss = lstTele.ContainsKey(akunFix.Id + "");
+                    if (iss)
+                    {
+                        _Tele = lstTele[akunFix.Id + ""];
+                        _Tele.Delete(acc);
+                    }
+                }
+
+            }
+        }
+        /// <summary>
+        /// Same lookup chain as Stop, forwarding to the session's bot refresh.
+        /// </summary>
+        public void UpdateBot(String akun)
+        {
+            Account akunFix = JsonConvert.DeserializeObject<Account>(akun);
+            if (akunFix != null)
+            {
+                Account acc = ChatM.Accounts.Where(x => x.Id == akunFix.Id).FirstOrDefault();
+                if (acc != null)
+                {
+                    bool iss = lstTele.ContainsKey(akunFix.Id + "");
+                    if (iss)
+                    {
+                        _Tele = lstTele[akunFix.Id + ""];
+                        _Tele.UpdateBot(acc);
+                    }
+                }
+
+            }
+        }
+    }
+}

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Threading.Tasks;
+using TL;
+using ChatManagerShared;
+
+namespace ChatTelegram
+{
+    public class ApiHelper
+    {
+        public class UploadFileToMyObsalinResponse
+        {
+            public bool IsError { get; set; }
+            public string Error { get; set; }
+            public dynamic Data { get; set; }
+        }
+        public class UploadFileToMyObsalinRequest
+        {
+            public string mimetype { get; set; }
+            public string data { get; set; }
+            public string filename { get; set; }
+        }
+        public async Task<string> Base64ToMyObsalinFileAsync(string resource, string mimetype, string data, string filename, bool CheckAccessDenied = true)
+        {
+            var Step = 0;
+            var Hasil = "";
+            try
+            {
+                Step = 1;
+                // Without a login cookie, nothing is sent and an empty string comes back, the same
+                // result as a failed upload.
+                if (string.IsNullOrEmpty(ChatM.ApiSession.Cookie))
+                {
+                    Console.WriteLine("Unauthorized. Please login first.", "Error");
+                    return Hasil;
+                }
+                Step = 2;
+                var session = ChatM.ApiSession.Clone();
+                var client = session.client;
+                var request = new RestSharp.RestRequest(resource, RestSharp.Method.Get);
+                // The request is created as GET and then switched, so it is always sent as POST.
+                request.Method = RestSharp.Method.Post;
+                var UploadFileToMyObsalinRequest = new UploadFileToMyObsalinRequest
+                {
+                    filename = filename,
+                    data = data,
+                    mimetype = mimetype
+                };
+
+                // The file fields go under a single "media" key rather than at the top level of
+                // the body.
+                Dictionary<string, dynamic> requestMedia = new Dictionary<string, dynamic>(){
+                        { "media", UploadFileToMyObsalinRequest }
+                    };
+                var body = Newtonsoft.Json.JsonConvert.SerializeObject(requestMedia);
+                request.AddJsonBody(body);
+                session.SetRequestTambahan(request);
+                Step = 3;
+                // Step marks how far the upload got, so the catch message shows where it failed.
+                RestSharp.RestResponse<UploadFileToMyObsalinResponse> response = await client.ExecuteAsync<UploadFileToMyObsalinResponse>(request);
+                Step = 4;
+                // Only HTTP 200 with a completed transfer is read; any other outcome returns an
+                // empty string and logs nothing.
+                if (response.StatusCode == HttpStatusCode.OK && response.ResponseStatus == RestSharp.ResponseStatus.Completed)
+                {
+                    // If the body deserializes to null, the next line throws, the catch logs step
+                    // 4 and an empty string is returned.
+                    var jsonResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<UploadFileToMyObsalinResponse>(response.Content);
+                    if (!jsonResponse.IsError)
+                    {
+                        // Data is turned back into JSON text, so the caller gets a string to
+                        // parse, not an object.
+                        Hasil = Newtonsoft.Json.JsonConvert.SerializeObject(jsonResponse.Data);
+                    }
+                    else
+                    {
+                        Console.WriteLine(jsonResponse.Error);
+                    }
+
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Base64ToMyObsalinFileAsync step {Step} : {ex.Message}", "Error");
+            }
+            return Hasil;
+        }
+    }
+
+    public class TelegramSession
+    {
+        public string apiId { get; set; }
+        public string apiHash { get; set; }
+        public byte[] sessionData { get; set; }
+    }
+
+    public class MessageSendOptions
+    {
+        public bool? linkPreview { get; set; }
+        public bool? sendAudioAsVoice { get; set; }
+        public bool? sendVideoAsGif { get; set; }
+        public bool? sendMediaAsSticker { get; set; }
+        public bool? sendMediaAsDocument { get; set; }
+        public bool? parseVCards { get; set; }
+        public string caption { get; set; }
+        public string quotedMessageId { get; set; }
+        public List<TL.Contact> mentions { get; set; }
+        public bool? sendSeen { get; set; }
+        public string stickerAuthor { get; set; }
+        public string stickerName { get; set; }
+        public List<string> stickerCategories { get; set; }
+        public MessageMedia media { get; set; }
+        public object extra { get; set; }
+        public List<string> mentionedJidList { get; set; }
+        public MessageMedia attachment { get; set; }
+        public Microsoft.CodeAnalysis.Location location { get; set; }
+        public dynamic contactCard { get; set; }
+        public List<dynamic> contactCardList { get; set; }
+        public bool? sendVideoAsSticker { get; set; }
+
+        /// <summary>
+        /// Construct Send Option
+        /// </summary>
+        /// <param name="x">App Setting</param>
+        public MessageSendOptions(AppSettings x = null)
+        {
+            this.linkPreview = true;
+            this.sendAudioAsVoice = false;
+            this.sendVideoAsGif = false;
+            this.sendMediaAsSticker = false;
+            this.sendMediaAsDocument = false;
+            this.parseVCards = true;
+            this.caption = null;
+            this.quotedMessageId = null;
+            this.mentions = null;
+            this.sendSeen = true;
+            this.stickerAuthor = null;
+            this.stickerName = null;
+            this.stickerCategories = null;
+            this.media = null;
+            this.extra = null;
+            this.attachment = null;
+            this.location = null;
+            this.contactCard = null;
+            this.contactCardList = null;
+
+            // This is the only list created here, so it is never null after construction, while
+            // the other lists start null.
+            this.mentionedJidList = new List<string>();
+
+            // Settings override only these five flags; linkPreview, parseVCards and sendSeen keep
+            // their defaults.
+            if (x != null)
+            {
+                sendMediaAsDocument = x.IsSendMediaAsDocument;
+                sendMediaAsSticker = x.IsSendImageAsSticker;
+                sendAudioAsVoice = x.IsSendAudioAsVoice;
+                // sendVideoAsSticker is not given a default above, so it stays null when no
+                // settings are passed.
+                sendVideoAsSticker = x.IsSendVideoAsSticker;
+                sendVideoAsGif = x.IsSendVideoAsGif;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Api Response
+    /// </summary>
+    public class RsApi<T>
+    {
+        /// <summary>
+        /// Data, EntityId and CustomData are not set here and start as null.
+        /// </summary>
+        public RsApi()
+        {
+            Id = "";
+            IsError = false;
+            ErrCode = 0;
+            ErrMsg = "";
+            Output = "";
+        }
+        public string Id { get; set; }
+        public bool IsError { get; set; }
+        public T Data { get; set; }
+        public dynamic EntityId { get; set; }
+        public Dictionary<string, dynamic> CustomData { get; set; }
+        public string Output { get; set; }
+        public int ErrCode { get; set; }
+        public string ErrMsg { get; set; }
+        /// <summary>
+        /// This sets the flag and message only; ErrCode keeps its current value, 0 unless set
+        /// elsewhere.
+        /// </summary>
+        public void Error(string Message)
+        {
+            IsError = true;
+            ErrMsg = Message;
+        }
+    }
+
+    public class Pluginsession
+    {
+        public Pluginsession(){}
+        public Pluginsession(string Tool, long AccountId, dynamic Data )
+        {
+            var generator = new IdGenerator(0, 0, 0);
+            // A new generator is created for every session made this way.
+            Id = generator.NextId();
+            this.Tool = Tool;
+            this.AccountId=AccountId;
+            this.Data=Data;
+        }
+
+        public long Id { get; set; }
+        public string Tool { get; set; }
+        public long AccountId { get; set; }
+        public Object Data { get; set; }
+    }
+    public partial class Telegram
+    {
+    }
+}
