@@ -293,9 +293,9 @@ namespace ChatTelegram
                 {
                     modePesan = "location";
                 }
-                else if (content is string)
+                else if (content is MessageMedia || options.media != null)
                 {
-                    if (options.media != "") modePesan = "media";
+                    modePesan = "media";
                 }
 
                 switch (modePesan)
@@ -313,7 +313,7 @@ namespace ChatTelegram
                         break;
                     case "media":
                         {
-                            Hasil = await SendMessageFile(To, options.media, OriName, options,IdAlias);
+                            Hasil = await SendMessageFile(To, urlPath, OriName, options,IdAlias);
                         }
                         break;
                 }

@@ -49,6 +49,10 @@ namespace ChatTelegram
                         var to = r.Contact;
                         step = 5;
 
+                        // A chatbot item keeps the contact's id in the fifth dash-separated part
+                        // of the phone field (fewer parts and the index throws); it is reduced
+                        // before ids and ID below are built from it.
+                        if (r.Source == "BotpressCloud") to.Phone = to.Phone.Split('-')[4];
                         List<string> bodies = new List<string>() { campaignResult.Body };
                         // long.Parse throws on an empty or non-numeric phone. That exception lands
                         // in the catch and ends the whole batch.
@@ -104,11 +108,6 @@ namespace ChatTelegram
                                     // Only the bot name is read from this account. If no account
                                     // matches, the BotName access throws.
                                     var account = ChatM.Accounts.Where(X => X.Id == Account.Id).FirstOrDefault();
-                                    // Keeps the fifth dash-separated part of the phone field. The
-                                    // field must have at least five parts, or the index throws. ID
-                                    // was built earlier and does not change here.
-                                    to.Phone = to.Phone.Split('-')[4];
-
                                     RsApi<TL.Message> lastPost = new RsApi<TL.Message>();
                                     switch (botData.type)
                                     {

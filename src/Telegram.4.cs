@@ -26,7 +26,7 @@ namespace ChatTelegram
                 if (LstSendMessage.Count > 0)
                 {
                     var obj = LstSendMessage.Dequeue();
-                    await sendMessageBase(obj.ToId, obj.Message, obj.Options);
+                    await sendMessageBase(obj.ToId, obj.Message, obj.Options, obj.CampaignId, obj.UrlPath, false, obj.OriName);
                 }
             }
             catch
@@ -39,7 +39,7 @@ namespace ChatTelegram
             }
         }
 
-        public async Task<RsApi<Message>> SendMessageFile(IdPlus To, dynamic content, string OriName, MessageSendOptions options, long CampaigId, long CampaignResultId, long SenderAccountId, string? IdAlias = null)
+        public async Task<RsApi<Message>> SendMessageMedia(IdPlus To, dynamic content, string OriName, MessageSendOptions options, long CampaigId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string? IdAlias = null)
         {
             RsApi<Message> result = new RsApi<Message>();
             // Records the last step reached so the error log shows where it failed.

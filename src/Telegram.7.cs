@@ -118,6 +118,10 @@ namespace ChatTelegram
         public dynamic contactCard { get; set; }
         public List<dynamic> contactCardList { get; set; }
         public bool? sendVideoAsSticker { get; set; }
+        public bool? isBroadcast { get; set; }
+        public object taskResult { get; set; }
+        public bool? isDelay { get; set; }
+        public string title { get; set; }
 
         /// <summary>
         /// Construct Send Option
@@ -217,7 +221,153 @@ namespace ChatTelegram
         public long AccountId { get; set; }
         public Object Data { get; set; }
     }
+    /// <summary>
+    /// An agent or CRM send waiting for its outgoing copy, which Client_OnUpdate matches by Pesan.
+    /// </summary>
+    public class ListRabbit
+    {
+        public string IdTo { get; set; }
+        public string IdFrom { get; set; }
+        public string IdAgent { get; set; }
+        public long IdPesan { get; set; }
+        public string Pesan { get; set; }
+        public bool dariCRM { get; set; }
+    }
+
     public partial class Telegram
     {
+        /// <summary>
+        /// Telegram's ChannelId in the host's queue (ChatM.MsgQueues).
+        /// </summary>
+        public const long ToolId = 3;
+        /// <summary>
+        /// The broker queue that RabbitContact, RabbitAccount and RabbitAccountCRM publish to.
+        /// </summary>
+        public const string RabbitQueue = "chat.telegram";
+        private static readonly object RabbitLock = new object();
+
+        public static Serilog.ILogger Logger;
+        public static ManualResetEvent ExitEvent = new ManualResetEvent(false);
+        public static Dictionary<long, TL.User> Users = new Dictionary<long, TL.User>();
+        public static Dictionary<long, ChatBase> Chats = new Dictionary<long, ChatBase>();
+        // Matched with filename.Contains (Client_OnUpdate) and mime_type.EndsWith (ProcessFile), so
+        // they hold extensions and mime subtypes.
+        public static List<string> lSticker = new List<string> { "webp", ".tgs", "x-tgsticker" };
+        public static List<string> lVideo = new List<string> { "mp4", ".mov", ".avi", ".mkv", "webm", "quicktime", "x-msvideo", "x-matroska", "3gpp" };
+        public static List<string> lAudio = new List<string> { "mp3", "mpeg", "ogg", ".oga", "opus", "wav", ".m4a", "aac", "flac" };
+
+        public List<NbChat> LstChats;
+        public List<ListRabbit> ListPsnRbt = new List<ListRabbit>();
+        public System.Timers.Timer TimerAntrian = new System.Timers.Timer(1000);
+        public System.Timers.Timer TimerSendMessage = new System.Timers.Timer();
+        public Queue<OutboxMessage> LstSendMessage = new Queue<OutboxMessage>();
+        public bool IsStopped;
+        public AxInbox Inbox;
+        public Chatbot Bot;
+        public Chatbot Bot2;
+        public TelegramSession Session;
+
+        /// <summary>
+        /// Records a private message the contact sent to the account.
+        /// </summary>
+        public async void RabbitContact(TL.User user, TL.Message msg, Account account)
+        {
+            var step = 0;
+            try
+            {
+                step = 1;
+                var Pesan = await MessageRecord("contact", user, msg, account);
+                step = 2;
+                PublishRabbit(Pesan);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, $"RabbitContact step {step} : {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Records a private message the account sent, with the agent and message ids of the queued
+        /// send it matched ("0" and 0 when it matched none).
+        /// </summary>
+        public async void RabbitAccount(TL.User user, TL.Message msg, Account account, string idAgent, long idPesan, bool dariCRM)
+        {
+            var step = 0;
+            try
+            {
+                step = 1;
+                var Pesan = await MessageRecord("account", user, msg, account);
+                step = 2;
+                Pesan["IdAgent"] = idAgent;
+                Pesan["IdPesan"] = idPesan;
+                Pesan["dariCRM"] = dariCRM;
+                PublishRabbit(Pesan);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, $"RabbitAccount step {step} : {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Reports a queue item sent (or, for a campaign, handed to the outbox) to the CRM.
+        /// </summary>
+        public void RabbitAccountCRM(string toId, RabbitMsg r, Account account, long campaignId, RsApi<TL.Message> post, string source, bool isAudio = false)
+        {
+            var step = 0;
+            try
+            {
+                step = 1;
+                PublishRabbit(new Dictionary<string, object>
+                {
+                    ["Type"] = "crm",
+                    ["AccountId"] = account.Id,
+                    ["ToId"] = toId,
+                    ["CampaignId"] = campaignId,
+                    ["MessageId"] = post?.Data?.ID,
+                    ["Source"] = source,
+                    ["IsAudio"] = isAudio,
+                    ["Item"] = r
+                });
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, $"RabbitAccountCRM step {step} : {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// The fields both message records carry; media goes through ProcessFile, whose
+        /// "type[=<-|++|->=]body" gives BodyType and Body, and the text stays as Caption.
+        /// </summary>
+        private async Task<Dictionary<string, object>> MessageRecord(string type, TL.User user, TL.Message msg, Account account)
+        {
+            var Hasil = new Dictionary<string, object>
+            {
+                ["Type"] = type,
+                ["AccountId"] = account.Id,
+                ["User"] = new NbUser(user.id, user.access_hash, user.first_name, user.last_name, user.username, user.phone),
+                ["MessageId"] = msg.ID,
+                ["BodyType"] = 1,
+                ["Body"] = msg.message
+            };
+            if (msg.flags.HasFlag(TL.Message.Flags.has_media))
+            {
+                var media = (await ProcessFile(msg)).Split("[=<-|++|->=]");
+                Hasil["BodyType"] = media.Length > 1 ? int.Parse(media[0]) : 1;
+                Hasil["Body"] = media.Length > 1 ? media[1] : "";
+                Hasil["Caption"] = msg.message;
+            }
+            return Hasil;
+        }
+
+        private static void PublishRabbit(object Pesan)
+        {
+            var body = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(Pesan));
+            lock (RabbitLock)
+            {
+                ChatM._channel.BasicPublish("", RabbitQueue, false, null, body);
+            }
+        }
     }
 }

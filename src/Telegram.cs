@@ -111,7 +111,7 @@ namespace ChatTelegram
                 {
                     step = 4;
                     // cek nama grup sesuai list.
-                    if (LstChats != null) { var Cek = LstChats.Where(x => x.Nama == ct.Value.Title); }
+                    if (LstChats != null) { var Cek = LstChats.Where(x => x.title == ct.Value.Title); }
                 }
 
                 step = 11;
@@ -283,7 +283,7 @@ namespace ChatTelegram
                                         // message ids and the dariCRM flag. Only the first match
                                         // is used and then removed, so two identical texts sent in
                                         // a row consume two entries in order.
-                                        ListRabbit rbts = ListPsnRbt.FirstOrDefault(x => x.Psn == msg.message);
+                                        ListRabbit rbts = ListPsnRbt.FirstOrDefault(x => x.Pesan == msg.message);
 
                                         if (rbts != null)
                                         {
@@ -368,7 +368,7 @@ namespace ChatTelegram
                                                 Logger.Information($"Received message from {newUser}: {msg.message}");
                                             }
 
-                                            ListRabbit rbts = ListPsnRbt.FirstOrDefault(x => x.Psn == msg.message);
+                                            ListRabbit rbts = ListPsnRbt.FirstOrDefault(x => x.Pesan == msg.message);
 
                                             if (rbts != null)
                                             {
@@ -514,11 +514,11 @@ namespace ChatTelegram
                     if (isDone)
                     {
                         isDone = false;
-                        await OnTimerAntrian(sender, e);
+                        OnTimerAntrian();
                         isDone = true;
                     }
                 };
-                TimerSendMessage.Elapsed += OnTimerSendMessage;
+                TimerSendMessage.Elapsed += OnTimerSendHandler;
                 step = 4;
                 // Start waits at most 10 seconds for an exit signal and then returns, leaving the
                 // timers and the client running.
