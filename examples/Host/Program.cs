@@ -87,8 +87,9 @@ while ((line = Console.ReadLine()) != null)
                 await Telegram.GetContactGroup();
                 break;
             case "option":
-                var option = rest.Split(' ', 3);
-                await ChatPlugin.lstTele[account.Id.ToString()].SendWithOption(account.Id.ToString(), ann.id.ToString(), option[1], option.Length > 2 ? option[2] : "", option[0], 0, 0);
+                var option = rest.Split(' ', 2);
+                var image = option[0] == "image" ? option[1].Split(' ', 2) : new[] { option[1], "" };
+                await ChatPlugin.lstTele[account.Id.ToString()].SendWithOption(account.Id.ToString(), ann.id.ToString(), image[0], image.Length > 1 ? image[1] : "", option[0], 0, 0);
                 break;
             case "stop": plugin.Stop(JsonConvert.SerializeObject(account)); break;
             case "delete": plugin.Delete(JsonConvert.SerializeObject(account)); break;
