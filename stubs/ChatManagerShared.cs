@@ -195,9 +195,14 @@ namespace ChatManagerShared
         public string Output { get; set; }
     }
     /// <summary>The host's chatbot connection; only its set-up is called.</summary>
-    public class Chatbot(object owner, string BotName, string BotEngine, string BotEndpoint, string BotChannel, string BotUsername, string BotPassword, string BotOptions, string Channel)
+    public class Chatbot
     {
-        public object Owner { get; } = owner;
+        private readonly string BotName, BotEngine, BotEndpoint;
+
+        public Chatbot(object owner, string BotName, string BotEngine, string BotEndpoint, string BotChannel, string BotUsername, string BotPassword, string BotOptions, string Channel)
+        {
+            (this.BotName, this.BotEngine, this.BotEndpoint) = (BotName, BotEngine, BotEndpoint);
+        }
 
         public Task<BotResult> BotInit()
         {
@@ -208,8 +213,10 @@ namespace ChatManagerShared
         }
     }
     /// <summary>The host's inbox of an account; the plug-in only creates it.</summary>
-    public class AxInbox(object owner)
+    public class AxInbox
     {
-        public object Owner { get; } = owner;
+        public AxInbox(object owner)
+        {
+        }
     }
 }
