@@ -29,16 +29,15 @@ namespace ChatTelegram
         }
 
         /// <summary>
-        /// A session already stored for the account is kept, but the new Telegram built here is the
-        /// one started, so the stored entry and the running one can differ.
+        /// The new Telegram built here is the one started and stored for the account, replacing a
+        /// session stored by an earlier Start, so Stop, Delete and UpdateBot reach the running one.
         /// </summary>
         public void Start(string olxSession)
         {
             Telegram x = new Telegram();
             ChatM.ChatSessions Session = JsonConvert.DeserializeObject<ChatM.ChatSessions>(olxSession);
-            bool iss = lstTele.ContainsKey(Session.account.Id + "");
-            // Registers only the first session seen for an account Id.
-            if (!iss) lstTele.Add(Session.account.Id + "", x);
+            // Registers the session just started for the account Id.
+            lstTele[Session.account.Id + ""] = x;
             x.Start(Session.account, olxSession);
         }
         /// <summary>

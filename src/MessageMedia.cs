@@ -62,8 +62,8 @@ namespace ChatTelegram
 
         }
         /// <summary>
-        /// options is not read. OriginalName only overrides the filename; the mimetype still comes
-        /// from the URL's extension, so a query string after it can change the result.
+        /// options is not read. A non-empty OriginalName overrides the filename; the mimetype comes
+        /// from the filename's extension, without a query string.
         /// </summary>
         public async Task<MessageMedia> fromUrl(string url, fromUrlOptions options = null, string OriginalName = "")
         {
@@ -75,7 +75,7 @@ namespace ChatTelegram
                 // A non-empty OriginalName wins, e.g. "a.png" for a URL ending in "/x".
                 Hasil.filename = System.IO.Path.GetFileName(OriginalName != "" ?OriginalName:url);
 
-                string ExtFile = System.IO.Path.GetExtension(url).Replace(".", "");
+                string ExtFile = System.IO.Path.GetExtension(Hasil.filename.Split('?')[0]).Replace(".", "");
                 Hasil.mimetype = MimeTypeMap.GetMimeType(ExtFile);
 
                 // Download failures yield null data, not an exception.

@@ -60,7 +60,7 @@ namespace ChatTelegram
         }
         /// <summary>
         /// options is not read; filename and mimetype both come from the URL, so one ending in
-        /// "?id=1" gets a name with that query.
+        /// "?id=1" gets a name with that query; the mimetype is read without it.
         /// </summary>
         public async Task<MessageMediaShared> fromUrlShared(string url, fromUrlOptionsShared options = null)
         {
@@ -71,7 +71,7 @@ namespace ChatTelegram
             {
                 Hasil.filename = System.IO.Path.GetFileName(url);
 
-                string ExtFile = System.IO.Path.GetExtension(url).Replace(".", "");
+                string ExtFile = System.IO.Path.GetExtension(url.Split('?')[0]).Replace(".", "");
                 Hasil.mimetype = MimeTypeMap.GetMimeType(ExtFile);
 
                 var data2 = Hasil.data = await FileFolderHelpers.GetBase64FromUrlAsync(url);

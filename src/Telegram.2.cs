@@ -51,7 +51,7 @@ namespace ChatTelegram
         }
         
 
-        public static async Task<RsApi<TL.Message>> SendText(IdPlus To, string msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0,
+        public async Task<RsApi<TL.Message>> SendText(IdPlus To, string msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0,
             string IdAlias = null)
         {
             var Hasil = new RsApi<TL.Message>();
@@ -71,7 +71,7 @@ namespace ChatTelegram
             return Hasil;
         }
 
-        public static async Task<RsApi<TL.Message>> SendLocation(IdPlus To, string msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0,
+        public async Task<RsApi<TL.Message>> SendLocation(IdPlus To, string msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0,
             string IdAlias = null)
         {
             var Hasil = new RsApi<TL.Message>();
@@ -106,14 +106,14 @@ namespace ChatTelegram
                         reply_to_msg_id: 0);
                 }
             }
-            catch (Exception e) { Logger.Fatal(e.Message); }
+            catch (Exception e) { Logger.Fatal(e.Message); Hasil.Error(e.Message); }
 
             
 
             return Hasil;
         }
 
-        public static async Task GetContactGroup()
+        public async Task GetContactGroup()
         {
             var chats = await _client.Messages_GetAllChats();
             Console.WriteLine("=============================================");
@@ -222,7 +222,7 @@ namespace ChatTelegram
             return Hasil;
         }
 
-        public static async Task GetAllDialog()
+        public async Task GetAllDialog()
         {
             var dialogs = await _client.Messages_GetAllDialogs();
 
@@ -302,13 +302,13 @@ namespace ChatTelegram
                 {
                     case "text":
                         {
-                            Hasil = await SendText(To, (string)content);
+                            Hasil = await SendText(To, (string)content, IdAlias: IdAlias);
                         }
                         break;
                     case "location":
                         {
                             var latlng = (List<string>)content;
-                            Hasil = await SendLocation(To, string.Join("[-{=||=}-]", latlng));
+                            Hasil = await SendLocation(To, string.Join("[-{=||=}-]", latlng), IdAlias: IdAlias);
                         }
                         break;
                     case "media":
@@ -347,6 +347,7 @@ namespace ChatTelegram
 
                     var hasilMedia = new MessageMedia();
                     var atask = hasilMedia.fromFilePath(FolderTujuan + "\\" + filename);
+                    await atask;
                     if (atask.Status == TaskStatus.RanToCompletion)
                     {
                         //Convert to URL
@@ -362,7 +363,7 @@ namespace ChatTelegram
                 if (filename != null) { filename = Path.GetFileName(filename); }
                 if (string.IsNullOrEmpty(filename)){ filename = $"{document.id}.{document.mime_type.Substring(document.mime_type.IndexOf('/') + 1, document.mime_type.Length - document.mime_type.IndexOf('/') - 1)}"; }
                 filename = ChatManagerShared.IdGenerator2.NextId().ToString() + "_" + filename;
-                using (var fileStream = System.IO.File.Create(FolderTujuan + filename))
+                using (var fileStream = System.IO.File.Create(FolderTujuan + "\\" + filename))
                 {
                     await _client.DownloadFileAsync(document, fileStream);
                     fileStream.Close();
@@ -385,12 +386,13 @@ namespace ChatTelegram
                     }
 
                     var hasilMedia = new MessageMedia();
-                    var atask = hasilMedia.fromFilePath(FolderTujuan + filename);
+                    var atask = hasilMedia.fromFilePath(FolderTujuan + "\\" + filename);
+                    await atask;
                     if (atask.Status == TaskStatus.RanToCompletion)
                     {
                         //Convert to URL
                         var Body = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", atask.Result.mimetype, atask.Result.data, atask.Result.filename, true);
-                        System.IO.File.Delete(FolderTujuan + filename);
+                        System.IO.File.Delete(FolderTujuan + "\\" + filename);
                         HasilReturn = $"{BodyType}[=<-|++|->=]{Body}";
                     }
 

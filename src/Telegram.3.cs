@@ -380,7 +380,7 @@ namespace ChatTelegram
                                                     lastPost = await sendMessageBase(ID, account.BotName + ": \n" + TextCarousel, null, null, 0, 0, campaignResult.ProcessBy);
                                                 }
 
-                                                if (!lastPost.IsError)
+                                                if (TextCarousel != "" && !lastPost.IsError)
                                                 {
                                                     // The CRM body stores the full carousel text as
                                                     // sent.
@@ -543,6 +543,7 @@ namespace ChatTelegram
                                     foreach (ObsalinFile f in files)
                                     {
                                         step = 18;
+                                        obsaLinPersonalMessageSendOptions = new(null);
                                         MessageMedia murl = new MessageMedia();
                                         if (StringHelper.Left(f.Filename.ToLower(), 4) == "http")
                                         {

@@ -29,8 +29,10 @@ namespace ChatTelegram
                     await sendMessageBase(obj.ToId, obj.Message, obj.Options, obj.CampaignId, obj.UrlPath, false, obj.OriName);
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Logger.Error($"OnTimerSendHandler : {ex.Message}");
+            }
             finally
             {
                 // Checked again because the service may have stopped during the awaited send.

@@ -25,8 +25,7 @@ namespace ChatTelegram
         /// <returns>Task<RsApi<TL.Message>></returns>
         public async Task<RsApi<TL.Message>> sendMessageBase(IdPlus To, dynamic content, MessageSendOptions options, long CampaigId, string urlPath = null, bool isLocation = false, string OriName = "", [Description("alias to be used with tracking-link")]string IdAlias = null)
         {
-            // Returned as constructed when any step throws, since the catch only logs and
-            // execution falls through to the return.
+            // Marked as an error by the catch when any step throws.
             RsApi<TL.Message> result = new RsApi<TL.Message>();
             // Incremented before each stage so the logged value names the stage that failed: 1
             // defaults the options, 2 copies them, 3 resolves sendSeen, 4 sends.
@@ -70,13 +69,13 @@ namespace ChatTelegram
                     result = await SendMessageMedia(To, urlPath, OriName, opt, IdAlias: IdAlias);
                 else if (isLocation)
                 {
-                    // Only the media path receives the copied options; location and text sends get
-                    // none.
-                    result = await SendLocation(To, content, IdAlias: IdAlias);
+                    // Location and text sends take the quoted message id as the reply when no
+                    // IdAlias is given.
+                    result = await SendLocation(To, content, IdAlias: IdAlias ?? opt.quotedMessageId);
                 }
                 else
                 {
-                    result = await SendText(To, content, IdAlias: IdAlias);
+                    result = await SendText(To, content, IdAlias: IdAlias ?? opt.quotedMessageId);
                 }
 
                 opt = null;
@@ -88,6 +87,7 @@ namespace ChatTelegram
                 // This second call adds the recipient, the content, the account and the campaign
                 // to the log entry.
                 Logger.Error(To.ToString(), content, Account, CampaigId, $"sendMessageBase '{To}' step {step} : {ex.Message}");
+                result.Error($"sendMessageBase '{To}' step {step} : {ex.Message}");
             }
 
             return result;

@@ -82,7 +82,7 @@ namespace ChatTelegram
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Base64ToMyObsalinFileAsync step {Step} : {ex.Message}", "Error");
+                Console.WriteLine($"Base64ToMyObsalinFileAsync step {Step} : {ex.Message}");
             }
             return Hasil;
         }
@@ -208,9 +208,8 @@ namespace ChatTelegram
         public Pluginsession(){}
         public Pluginsession(string Tool, long AccountId, dynamic Data )
         {
-            var generator = new IdGenerator(0, 0, 0);
-            // A new generator is created for every session made this way.
-            Id = generator.NextId();
+            // The host's shared generator, so sessions made in the same tick get distinct ids.
+            Id = IdGenerator2.NextId();
             this.Tool = Tool;
             this.AccountId=AccountId;
             this.Data=Data;

@@ -27,11 +27,10 @@ namespace ChatTelegram
         public Account Account;
 
         /// <summary>
-        /// These fields are static, so every Telegram instance shares one client and one logged-in
-        /// user. Starting a second account replaces the client that the first one uses.
+        /// Each Telegram instance (one per account) keeps its own client and logged-in user.
         /// </summary>
-        public static Client _client;
-        public static global::TL.User _user;
+        public Client _client;
+        public global::TL.User _user;
         public static long Id_User = 0;
         public static AppSettings Cfg;
 
@@ -143,9 +142,10 @@ namespace ChatTelegram
 
                                             else if (msg.media is MessageMediaDocument { document: Document document })
                                             {
-                                                var filename = document.Filename;
+                                                var filename = document.Filename ?? document.mime_type;
                                                 // Documents are classified by substring matches on
-                                                // the filename, checked in the order sticker, video,
+                                                // the filename (the mime type when it has none, as
+                                                // for a voice note), checked in the order sticker, video,
                                                 // audio, with document as the fallback. A filename
                                                 // matching several lists therefore counts as the
                                                 // first one hit.
@@ -194,7 +194,7 @@ namespace ChatTelegram
                                                     Logger.Information($"Received message from {newUser}: photo");
                                                 else if (msg.media is MessageMediaDocument { document: Document document })
                                                 {
-                                                    var filename = document.Filename;
+                                                    var filename = document.Filename ?? document.mime_type;
                                                     if (lSticker.FirstOrDefault(filename.Contains) != null)
                                                         Logger.Information($"Received message from {newUser}: sticker");
                                                     else if (lVideo.FirstOrDefault(filename.Contains) != null)
@@ -238,7 +238,7 @@ namespace ChatTelegram
                                                 Logger.Information($"Send message to {user}: photo");
                                             else if (msg.media is MessageMediaDocument { document: Document document })
                                             {
-                                                var filename = document.Filename;
+                                                var filename = document.Filename ?? document.mime_type;
                                                 if (lSticker.FirstOrDefault(filename.Contains) != null)
                                                     Logger.Information($"Send message to {user}: sticker");
                                                 else if (lVideo.FirstOrDefault(filename.Contains) != null)
@@ -334,7 +334,7 @@ namespace ChatTelegram
                                                     Logger.Information($"Send message to {newUser}: photo");
                                                 else if (msg.media is MessageMediaDocument { document: Document document })
                                                 {
-                                                    var filename = document.Filename;
+                                                    var filename = document.Filename ?? document.mime_type;
                                                     if (lSticker.FirstOrDefault(filename.Contains) != null)
                                                         Logger.Information($"Send message to {newUser}: sticker");
                                                     else if (lVideo.FirstOrDefault(filename.Contains) != null)
@@ -539,7 +539,7 @@ namespace ChatTelegram
             try
             {
                 c = 1;
-                // This disposes the shared static client. A null client throws here, and then the
+                // This disposes the account's own client. A null client throws here, and then the
                 // account is not removed from Accounts.
                 _client.Dispose();
                 c = 2;

@@ -9,7 +9,7 @@ namespace WTelegram
 {
     public static class MemoryTelegram
     {
-        private record Stored(int Id, long From, Peer To, string Text, IObject Media);
+        private record Stored(int Id, long From, Peer To, string Text, IObject Media, int ReplyTo = 0);
 
         private static readonly object Gate = new();
         private static readonly Dictionary<long, User> Users = new();
@@ -110,7 +110,7 @@ namespace WTelegram
             lock (Gate) Clients.Remove(client);
         }
 
-        internal static Message Send(User from, InputPeer to, string text, IObject media)
+        internal static Message Send(User from, InputPeer to, string text, IObject media, int replyTo)
         {
             lock (Gate)
             {
@@ -123,7 +123,7 @@ namespace WTelegram
                         ? new MessageMediaPhoto { photo = new Photo { id = file.id } }
                         : new MessageMediaDocument { document = new Document { id = file.id, mime_type = mimeType, Filename = file.name } };
                 }
-                var stored = new Stored(++_lastMessageId, from.id, new PeerUser { user_id = recipient.id }, text ?? "", media);
+                var stored = new Stored(++_lastMessageId, from.id, new PeerUser { user_id = recipient.id }, text ?? "", media, replyTo);
                 History.Add(stored);
                 foreach (var client in Clients.Where(c => c.Me.id == from.id || c.Me.id == recipient.id))
                 {
@@ -185,6 +185,7 @@ namespace WTelegram
             flags = (stored.From == viewer ? Message.Flags.out_ : 0) | (stored.Media != null ? Message.Flags.has_media : 0),
             message = stored.Text,
             media = stored.Media,
+            reply_to = stored.ReplyTo != 0 ? new MessageReplyHeader { reply_to_msg_id = stored.ReplyTo } : null,
         };
     }
 }

@@ -140,8 +140,14 @@ namespace TL
         public Peer peer_id;
         public string message;
         public IObject media;
+        public MessageReplyHeader reply_to;
         public int ID => id;
         public Peer Peer => peer_id;
+    }
+
+    public class MessageReplyHeader : IObject
+    {
+        public int reply_to_msg_id;
     }
 
     public abstract class Update : IObject { }

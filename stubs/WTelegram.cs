@@ -44,11 +44,11 @@ namespace WTelegram
         }
 
         public Task<Message> SendMessageAsync(InputPeer peer, string text, int reply_to_msg_id = 0) =>
-            Task.FromResult(MemoryTelegram.Send(Self(), peer, text, null));
+            Task.FromResult(MemoryTelegram.Send(Self(), peer, text, null, reply_to_msg_id));
 
         /// <summary>media: an uploaded file (sent as photo or document), or a contact, venue or geo media.</summary>
         public Task<Message> SendMediaAsync(InputPeer peer, string caption, IObject media, int reply_to_msg_id = 0) =>
-            Task.FromResult(MemoryTelegram.Send(Self(), peer, caption, media));
+            Task.FromResult(MemoryTelegram.Send(Self(), peer, caption, media, reply_to_msg_id));
 
         public Task<string> DownloadFileAsync(Photo photo, Stream outputStream) => Download(photo.id, outputStream);
 

@@ -23,7 +23,7 @@ namespace ChatTelegram.Tests
             var saved = JsonConvert.DeserializeObject<ChatM.ChatSessions>(File.ReadAllText($"{ChatM.PathSessions}ChatTG-1.json"));
             Assert.Equal(Shop.Id, saved.account.Id);
             Assert.True(File.Exists($"{ChatM.PathSessions}TG-1.session"));
-            Assert.Equal(Me.id, Telegram._user.id);
+            Assert.Equal(Me.id, Tele._user.id);
             Assert.NotNull(Until(() => Tele.TimerAntrian.Enabled ? "" : null, 5));
             Assert.NotNull(Tele.Bot);
             Assert.True(Logged("Bot Helper (BotpressCloud) ready"));
@@ -65,13 +65,16 @@ namespace ChatTelegram.Tests
         [Fact]
         public void CrmReply_SendsTextThenAttachmentAndReportsEach()
         {
+            var asked = AnnClient.SendMessageAsync(Me, "May I have the invoice?").Result;
             var item = Item("OutboxCRM", "Here is the invoice", Attach("invoice.pdf", Encoding.UTF8.GetBytes("%PDF-1.4 invoice")), note: "7");
+            item.Data.Name = asked.id.ToString();
             ChatM.MsgQueues.Add(item);
             var text = Received(m => m.message == "Here is the invoice");
             var file = Received(m => m.media is MessageMediaDocument { document.Filename: var name } && name.EndsWith("invoice.pdf"));
             Assert.True(file.id > text.id);
             foreach (var sent in new[] { text, file })
             {
+                Assert.Equal(asked.id, sent.reply_to?.reply_to_msg_id);
                 var report = Record(r => IsRecord(r, "crm", sent.id));
                 Assert.Equal(("inbox", item.Data.Id, Ann.id.ToString()), ((string)report["Source"], (long)report["CampaignId"], (string)report["ToId"]));
                 var outgoing = Record(r => IsRecord(r, "account", sent.id));
@@ -129,13 +132,26 @@ namespace ChatTelegram.Tests
             var account = StartAccount(2, bob);
             await AnnClient.SendMessageAsync(bob, "before stop");
             Assert.NotNull(Record(r => (string)r["Body"] == "before stop" && (long)r["AccountId"] == 2));
+            ChatM.MsgQueues.Add(Item("Agent", "sent while Bob runs"));
+            Assert.Equal(Me.id, Received(m => m.message == "sent while Bob runs").peer_id.ID);
 
+            var stops = Count("Stop account account2");
             new ChatPlugin(account).Stop(JsonConvert.SerializeObject(account));
-            Assert.True(Logged("Stop account account2"));
+            Assert.True(Logged("Stop account account2", stops + 1));
             Assert.DoesNotContain(account, ChatM.Accounts);
             await AnnClient.SendMessageAsync(bob, "after stop");
             Assert.Null(Record(r => (string)r["Body"] == "after stop", 3));
-            Reconnect();
+            ChatM.MsgQueues.Add(Item("Agent", "sent after Bob stopped"));
+            Assert.Equal(Me.id, Received(m => m.message == "sent after Bob stopped").peer_id.ID);
+
+            // Started again, then stopped: the stop reaches the session started last.
+            account = StartAccount(2, bob);
+            await AnnClient.SendMessageAsync(bob, "after restart");
+            Assert.NotNull(Record(r => (string)r["Body"] == "after restart" && (long)r["AccountId"] == 2));
+            new ChatPlugin(account).Stop(JsonConvert.SerializeObject(account));
+            Assert.True(Logged("Stop account account2", stops + 2));
+            await AnnClient.SendMessageAsync(bob, "after second stop");
+            Assert.Null(Record(r => (string)r["Body"] == "after second stop", 3));
         }
 
         [Fact]
@@ -147,8 +163,7 @@ namespace ChatTelegram.Tests
             new ChatPlugin(account).Delete(JsonConvert.SerializeObject(account));
             Assert.DoesNotContain(account, ChatM.Accounts);
             Assert.DoesNotContain(ChatM.LstPlugin, p => p.idAkun == "3");
-            Assert.Throws<ObjectDisposedException>(() => Telegram._client.Messages_GetAllDialogs().Result);
-            Reconnect();
+            Assert.Throws<ObjectDisposedException>(() => ChatPlugin.lstTele["3"]._client.Messages_GetAllDialogs().Result);
         }
 
         [Fact]
@@ -183,10 +198,10 @@ namespace ChatTelegram.Tests
             Assert.Contains(chats, c => (c.type, c.title, c.participants_count) == ("Channel", "Test channel", 2));
             Assert.Same(chats, Tele.LstChats);
 
-            await Telegram.GetAllDialog();
+            await Tele.GetAllDialog();
             Assert.True(Logged($"User @annlee id => {Ann.id} dan +2000"));
             var listed = Count("\"Test group\"");
-            await Telegram.GetContactGroup();
+            await Tele.GetContactGroup();
             Assert.Equal(listed + 1, Count("\"Test group\""));
         }
 

@@ -29,6 +29,34 @@ namespace ChatTelegram.Tests
         }
 
         [Fact]
+        public async Task VoiceNotesWithoutAFileName_AreClassifiedByMimeTypeBothWays()
+        {
+            var path = Path.Combine(Folder, "note.ogg");
+            File.WriteAllBytes(path, new byte[] { 7, 8, 9 });
+            var before = Count("Received message from @annlee: audio");
+            var incoming = await AnnClient.SendMediaAsync(Me, "", new MessageMediaDocument { document = new Document { id = (await AnnClient.UploadFileAsync(path)).id, mime_type = "audio/ogg" } });
+            Assert.Equal(2, (int)RecordOf(incoming)["BodyType"]);
+            Assert.True(Logged("Received message from @annlee: audio", before + 1));
+
+            using var phone = await MemoryTelegram.ConnectAs(Me);
+            var outgoing = await phone.SendMediaAsync(Ann, "", new MessageMediaDocument { document = new Document { id = (await phone.UploadFileAsync(path)).id, mime_type = "audio/ogg" } });
+            var record = RecordOf(outgoing);
+            Assert.Equal(("account", 2), ((string)record["Type"], (int)record["BodyType"]));
+        }
+
+        [Fact]
+        public async Task SendMessageBase_RepliesToTheQuotedMessage_AndMarksAFailedSendAsAnError()
+        {
+            var tele = ChatPlugin.lstTele[Shop.Id.ToString()];
+            var asked = await AnnClient.SendMessageAsync(Me, "Is it in stock?");
+            await tele.sendMessageBase(new IdPlus { Id = Ann.id }, "Yes, it is", new MessageSendOptions { quotedMessageId = asked.id.ToString() }, 0);
+            Assert.Equal(asked.id, Received(m => m.message == "Yes, it is").reply_to?.reply_to_msg_id);
+
+            var failed = await tele.sendMessageBase(new IdPlus { Id = 424242 }, "to nobody", null, 0);
+            Assert.True(failed.IsError);
+        }
+
+        [Fact]
         public async Task IncomingContactVenueAndGeo_AreRecordedAsTheirBodies()
         {
             var vcard = "BEGIN:VCARD\nFN:Bob\nEND:VCARD";

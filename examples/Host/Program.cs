@@ -48,7 +48,7 @@ var annClient = await MemoryTelegram.ConnectAs(ann);
 annClient.OnUpdate += updates =>
 {
     foreach (var message in updates.UpdateList.OfType<UpdateNewMessage>().Select(u => u.message).Where(m => !m.flags.HasFlag(Message.Flags.out_)))
-        Console.WriteLine($"ANN GOT {message.id}: {message.message}" + message.media switch
+        Console.WriteLine($"ANN GOT {message.id}: {message.message}" + (message.reply_to != null ? $" (reply to {message.reply_to.reply_to_msg_id})" : "") + message.media switch
         {
             MessageMediaPhoto p => $" [photo {p.photo.id}]",
             MessageMediaDocument d => $" [document {d.document.Filename}, {d.document.mime_type}]",
@@ -81,10 +81,11 @@ while ((line = Console.ReadLine()) != null)
                 plugin.UpdateBot(JsonConvert.SerializeObject(account));
                 break;
             case "dialogs":
-                foreach (var chat in await ChatPlugin.lstTele[account.Id.ToString()].GetDialogs())
+                var tele = ChatPlugin.lstTele[account.Id.ToString()];
+                foreach (var chat in await tele.GetDialogs())
                     Console.WriteLine($"DIALOG {chat.type} {chat.id} {chat.title}");
-                await Telegram.GetAllDialog();
-                await Telegram.GetContactGroup();
+                await tele.GetAllDialog();
+                await tele.GetContactGroup();
                 break;
             case "option":
                 var option = rest.Split(' ', 2);
