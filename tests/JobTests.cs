@@ -63,9 +63,9 @@ namespace ChatTelegram.Tests
         }
 
         [Fact]
-        public void CrmReply_SendsTextThenAttachmentAndReportsEach()
+        public async Task CrmReply_SendsTextThenAttachmentAndReportsEach()
         {
-            var asked = AnnClient.SendMessageAsync(Me, "May I have the invoice?").Result;
+            var asked = await AnnClient.SendMessageAsync(Me, "May I have the invoice?");
             var item = Item("OutboxCRM", "Here is the invoice", Attach("invoice.pdf", Encoding.UTF8.GetBytes("%PDF-1.4 invoice")), note: "7");
             item.Data.Name = asked.id.ToString();
             ChatM.MsgQueues.Add(item);
