@@ -28,8 +28,11 @@ namespace ChatTelegram
                 string url = $"{ChatM.Cfg.BaseUrl}file/";
                 step = 1;
                 // The timer is stopped while the batch runs so that ticks do not overlap during
-                // the awaited sends. The finally block always restarts it, even after an error.
+                // the awaited sends. The finally block restarts it, even after an error, unless
+                // the account was stopped.
                 TimerAntrian.Stop();
+                if (IsStopped)
+                    return;
 
                 {
                     List<RabbitMsg> rListMsg = new List<RabbitMsg>();
@@ -655,7 +658,8 @@ namespace ChatTelegram
                 // Stopping before starting restarts the interval from now, whether or not the
                 // timer was running.
                 TimerAntrian.Stop();
-                TimerAntrian.Start();
+                if (!IsStopped)
+                    TimerAntrian.Start();
             }
         }
     }

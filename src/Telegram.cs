@@ -539,6 +539,9 @@ namespace ChatTelegram
             try
             {
                 c = 1;
+                // The account's timers stop with it, so its queue items wait for the next Start.
+                IsStopped = true;
+                TimerAntrian.Stop();
                 // This disposes the account's own client. A null client throws here, and then the
                 // account is not removed from Accounts.
                 _client.Dispose();
@@ -558,6 +561,8 @@ namespace ChatTelegram
             try
             {
                 s = 1;
+                IsStopped = true;
+                TimerAntrian.Stop();
                 _client.Dispose();
                 s = 2;
                 ChatM.Accounts.Remove(account);

@@ -139,13 +139,18 @@ namespace ChatTelegram.Tests
             new ChatPlugin(account).Stop(JsonConvert.SerializeObject(account));
             Assert.True(Logged("Stop account account2", stops + 1));
             Assert.DoesNotContain(account, ChatM.Accounts);
+            var waiting = Item("Agent", "queued while Bob is stopped");
+            waiting.Detail.ProcessBy = account.Id;
+            ChatM.MsgQueues.Add(waiting);
             await AnnClient.SendMessageAsync(bob, "after stop");
             Assert.Null(Record(r => (string)r["Body"] == "after stop", 3));
+            Assert.Contains(waiting, ChatM.MsgQueues);
             ChatM.MsgQueues.Add(Item("Agent", "sent after Bob stopped"));
             Assert.Equal(Me.id, Received(m => m.message == "sent after Bob stopped").peer_id.ID);
 
-            // Started again, then stopped: the stop reaches the session started last.
+            // Started again: what waited goes out, and the next stop reaches the session started last.
             account = StartAccount(2, bob);
+            Assert.Equal(bob.id, Received(m => m.message == "queued while Bob is stopped").peer_id.ID);
             await AnnClient.SendMessageAsync(bob, "after restart");
             Assert.NotNull(Record(r => (string)r["Body"] == "after restart" && (long)r["AccountId"] == 2));
             new ChatPlugin(account).Stop(JsonConvert.SerializeObject(account));
