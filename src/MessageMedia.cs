@@ -75,7 +75,7 @@ namespace ChatTelegram
                 // A non-empty OriginalName wins, e.g. "a.png" for a URL ending in "/x".
                 Hasil.filename = System.IO.Path.GetFileName(OriginalName != "" ?OriginalName:url);
 
-                string ExtFile = System.IO.Path.GetExtension(Hasil.filename.Split('?')[0]).Replace(".", "");
+                string ExtFile = System.IO.Path.GetExtension((Hasil.filename ?? url).Split('?')[0]).Replace(".", "");
                 Hasil.mimetype = MimeTypeMap.GetMimeType(ExtFile);
 
                 // Download failures yield null data, not an exception.
