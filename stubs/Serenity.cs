@@ -1,5 +1,5 @@
 // Stand-in for the Serenity framework (not served here): only Log.Error, which the media helpers
-// call, and the empty Serenity.Data namespace that Telegram.6.cs imports.
+// call, and the empty Serenity.Data namespace that Telegram.SendMessageBase.cs imports.
 namespace Serenity
 {
     public static class Log
