@@ -32,13 +32,13 @@ namespace ChatTelegram
         /// The new Telegram built here is the one started and stored for the account, replacing a
         /// session stored by an earlier Start, so Stop, Delete and UpdateBot reach the running one.
         /// </summary>
-        public void Start(string olxSession)
+        public void Start(string telegramSession)
         {
-            Telegram x = new Telegram();
-            ChatM.ChatSessions Session = JsonConvert.DeserializeObject<ChatM.ChatSessions>(olxSession);
+            Telegram tele = new Telegram();
+            ChatM.ChatSessions Session = JsonConvert.DeserializeObject<ChatM.ChatSessions>(telegramSession);
             // Registers the session just started for the account Id.
-            lstTele[Session.account.Id + ""] = x;
-            x.Start(Session.account, olxSession);
+            lstTele[Session.account.Id + ""] = tele;
+            tele.Start(Session.account, telegramSession);
         }
         /// <summary>
         /// Acts only when the JSON parses, the Id exists in ChatM.Accounts and a session was
@@ -54,8 +54,8 @@ namespace ChatTelegram
                 Account acc = ChatM.Accounts.Where(x => x.Id == akunFix.Id).FirstOrDefault();
                 if (acc != null)
                 {
-                    bool iss = lstTele.ContainsKey(akunFix.Id + "");
-                    if (iss)
+                    bool ada = lstTele.ContainsKey(akunFix.Id + "");
+                    if (ada)
                     {
                         _Tele = lstTele[akunFix.Id + ""];
                         _Tele.Stop(acc);
@@ -75,8 +75,8 @@ namespace ChatTelegram
                 Account acc = ChatM.Accounts.Where(x => x.Id == akunFix.Id).FirstOrDefault();
                 if (acc != null)
                 {
-                    bool iss = lstTele.ContainsKey(akunFix.Id + "");
-                    if (iss)
+                    bool ada = lstTele.ContainsKey(akunFix.Id + "");
+                    if (ada)
                     {
                         _Tele = lstTele[akunFix.Id + ""];
                         _Tele.Delete(acc);
@@ -96,8 +96,8 @@ namespace ChatTelegram
                 Account acc = ChatM.Accounts.Where(x => x.Id == akunFix.Id).FirstOrDefault();
                 if (acc != null)
                 {
-                    bool iss = lstTele.ContainsKey(akunFix.Id + "");
-                    if (iss)
+                    bool ada = lstTele.ContainsKey(akunFix.Id + "");
+                    if (ada)
                     {
                         _Tele = lstTele[akunFix.Id + ""];
                         _Tele.UpdateBot(acc);

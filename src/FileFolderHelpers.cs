@@ -106,9 +106,9 @@ namespace ChatTelegram
             var hasil = input;
             // Takes the last character, or an empty string when input is empty, so Substring never
             // goes out of range.
-            var lstrkakter = input.Substring(Math.Max(input.Length - 1, 0), Math.Min(1, input.Length));
+            var karakterAkhir = input.Substring(Math.Max(input.Length - 1, 0), Math.Min(1, input.Length));
 
-            if (lstrkakter != @"\")
+            if (karakterAkhir != @"\")
             {
                 hasil = hasil + @"\";
 

@@ -363,13 +363,13 @@ namespace ChatTelegram
                                             {
                                                 string TextCarousel = "";
                                                 string TextCarousel2 = "";
-                                                foreach (var items in botData.payload.items)
+                                                foreach (var item in botData.payload.items)
                                                 {
                                                     // Each carousel item becomes a block of lines. For
                                                     // example, title "Shoes", subtitle "Red" and a URL
                                                     // give "- Shoes\nRed\n<url>\n". A null title,
                                                     // subtitle or image URL throws.
-                                                    TextCarousel2 = "- " + items.title.ToString() + "\n" + items.subtitle.ToString() + "\n" + items.imageUrl.ToString() + "\n" + "";
+                                                    TextCarousel2 = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n" + "";
                                                     // A newline is added only between blocks, never
                                                     // before the first one.
                                                     TextCarousel += TextCarousel == "" ? TextCarousel2 : ("\n" + TextCarousel2);
@@ -472,12 +472,12 @@ namespace ChatTelegram
                                             {
                                                 string carousel = "";
                                                 string carousel2 = "";
-                                                foreach (var items in botData.payload.options)
+                                                foreach (var option in botData.payload.options)
                                                 {
                                                     // Each option shows its label, then an indented line
                                                     // with the value the contact should type, for
                                                     // example "- Yes\n    ketik \"1\"".
-                                                    carousel2 = "- " + items.label.ToString() + "\n    ketik \"" + items.value.ToString() + "\"";
+                                                    carousel2 = "- " + option.label.ToString() + "\n    ketik \"" + option.value.ToString() + "\"";
                                                     carousel += carousel == "" ? carousel2 : ("\n" + carousel2);
                                                 }
 
@@ -517,13 +517,13 @@ namespace ChatTelegram
                                     step = 14;
                                     // BodyType Audio sends the body with the audio flag set. The
                                     // message name is passed along for the send.
-                                    var ss = await sendMessageBase(ID, campaignResult.Body, null, null, campaign.Id, 0, campaignResult.ProcessBy, "", campaignResult.BodyType == CampaignResultBodyType.Audio ? true : false, r.Data.Name);
-                                    if (!ss.IsError)
+                                    var post = await sendMessageBase(ID, campaignResult.Body, null, null, campaign.Id, 0, campaignResult.ProcessBy, "", campaignResult.BodyType == CampaignResultBodyType.Audio ? true : false, r.Data.Name);
+                                    if (!post.IsError)
                                     {
                                         var source = "inbox";
                                         // The CRM is told about the message only after a
                                         // successful send, and the same audio flag is passed on.
-                                        RabbitAccountCRM(ID.ExtId, r, Account, campaign.Id, ss, source, campaignResult.BodyType == CampaignResultBodyType.Audio ? true : false);
+                                        RabbitAccountCRM(ID.ExtId, r, Account, campaign.Id, post, source, campaignResult.BodyType == CampaignResultBodyType.Audio ? true : false);
                                         Logger.Information($"Send message to: {r.ToName ?? r.ToId} - {campaignResult.Body}");
                                     }
                                     step = 16;
@@ -626,11 +626,11 @@ namespace ChatTelegram
                                         // Each file is sent with its original name and the ids of
                                         // both the campaign and the result. Each file that
                                         // succeeds gets its own CRM report.
-                                        var ss = await sendMessageBase(ID, murl, f.Name, obsaLinPersonalMessageSendOptions, r.Data.Id, r.Detail.Id, r.Detail.ProcessBy, f.Filename, false, r.Data.Name);
-                                        if (!ss.IsError)
+                                        var post = await sendMessageBase(ID, murl, f.Name, obsaLinPersonalMessageSendOptions, r.Data.Id, r.Detail.Id, r.Detail.ProcessBy, f.Filename, false, r.Data.Name);
+                                        if (!post.IsError)
                                         {
                                             var source = "inbox";
-                                            RabbitAccountCRM(ID.ExtId, r, Account, campaign.Id, ss, source);
+                                            RabbitAccountCRM(ID.ExtId, r, Account, campaign.Id, post, source);
                                         }
                                     }
                                 }

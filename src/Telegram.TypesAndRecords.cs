@@ -126,8 +126,8 @@ namespace ChatTelegram
         /// <summary>
         /// Construct Send Option
         /// </summary>
-        /// <param name="x">App Setting</param>
-        public MessageSendOptions(AppSettings x = null)
+        /// <param name="settings">App Setting</param>
+        public MessageSendOptions(AppSettings settings = null)
         {
             this.linkPreview = true;
             this.sendAudioAsVoice = false;
@@ -155,15 +155,15 @@ namespace ChatTelegram
 
             // Settings override only these five flags; linkPreview, parseVCards and sendSeen keep
             // their defaults.
-            if (x != null)
+            if (settings != null)
             {
-                sendMediaAsDocument = x.IsSendMediaAsDocument;
-                sendMediaAsSticker = x.IsSendImageAsSticker;
-                sendAudioAsVoice = x.IsSendAudioAsVoice;
+                sendMediaAsDocument = settings.IsSendMediaAsDocument;
+                sendMediaAsSticker = settings.IsSendImageAsSticker;
+                sendAudioAsVoice = settings.IsSendAudioAsVoice;
                 // sendVideoAsSticker is not given a default above, so it stays null when no
                 // settings are passed.
-                sendVideoAsSticker = x.IsSendVideoAsSticker;
-                sendVideoAsGif = x.IsSendVideoAsGif;
+                sendVideoAsSticker = settings.IsSendVideoAsSticker;
+                sendVideoAsGif = settings.IsSendVideoAsGif;
             }
         }
     }

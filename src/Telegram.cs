@@ -535,47 +535,47 @@ namespace ChatTelegram
 		/// </summary>
 		public void Stop(Account account)
         {
-            var c = 0;
+            var step = 0;
             try
             {
-                c = 1;
+                step = 1;
                 // The account's timers stop with it, so its queue items wait for the next Start.
                 IsStopped = true;
                 TimerAntrian.Stop();
                 // This disposes the account's own client. A null client throws here, and then the
                 // account is not removed from Accounts.
                 _client.Dispose();
-                c = 2;
+                step = 2;
                 ChatM.Accounts.Remove(account);
                 Console.WriteLine("Stop account {0}", account.Name);
             }
             catch (Exception e)
             {
-                Logger.Error($"Stop step {c}: {e.Message}");
+                Logger.Error($"Stop step {step}: {e.Message}");
             }
         }
 
         public void Delete(Account account)
         {
-            var s = 0;
+            var step = 0;
             try
             {
-                s = 1;
+                step = 1;
                 IsStopped = true;
                 TimerAntrian.Stop();
                 _client.Dispose();
-                s = 2;
+                step = 2;
                 ChatM.Accounts.Remove(account);
-                s = 3;
+                step = 3;
                 // Plugin entries are matched by account id as a string. Only the first match is
                 // removed.
-                ChatM.ListPlugins l = LstPlugin.Where(x => x.idAkun == account.Id.ToString()).FirstOrDefault();
-                if(l != null) LstPlugin.Remove(l);
+                ChatM.ListPlugins plugin = LstPlugin.Where(x => x.idAkun == account.Id.ToString()).FirstOrDefault();
+                if(plugin != null) LstPlugin.Remove(plugin);
                 Console.WriteLine("Stop account {0}", account.Name);
             }
             catch (Exception e)
             {
-                Logger.Error($"Delete step {s}: {e.Message}");
+                Logger.Error($"Delete step {step}: {e.Message}");
             }
         }
 

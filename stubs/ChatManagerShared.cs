@@ -10,7 +10,7 @@ namespace ChatManagerShared
     public interface IPlugin
     {
         string Name();
-        void Start(string olxSession);
+        void Start(string telegramSession);
         void Stop(string akun);
         void Delete(string akun);
         void UpdateBot(string akun);
