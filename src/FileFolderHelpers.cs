@@ -80,9 +80,8 @@ namespace ChatTelegram
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    var b = await client.GetByteArrayAsync(url);
-                    var base64String = Convert.ToBase64String(b);
-                    hasil = await Task.FromResult(base64String);
+                    var bytes = await client.GetByteArrayAsync(url);
+                    hasil = Convert.ToBase64String(bytes);
 
                 } 
                 return hasil;

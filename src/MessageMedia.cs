@@ -46,8 +46,7 @@ namespace ChatTelegram
 
                 // Returns null rather than throwing when the file cannot be read, so data may end
                 // up null with no error logged here.
-                string data = FileFolderHelpers.GetBase64FromFile(filePath);
-                Hasil.data = await Task.FromResult(data);
+                Hasil.data = FileFolderHelpers.GetBase64FromFile(filePath);
 
     
             }
@@ -79,8 +78,7 @@ namespace ChatTelegram
                 Hasil.mimetype = MimeTypeMap.GetMimeType(ExtFile);
 
                 // Download failures yield null data, not an exception.
-                string data = await FileFolderHelpers.GetBase64FromUrlAsync(url);
-                Hasil.data = await Task.FromResult(data);
+                Hasil.data = await FileFolderHelpers.GetBase64FromUrlAsync(url);
 
 
             }

@@ -43,8 +43,7 @@ namespace ChatTelegram
                 string ExtFile = System.IO.Path.GetExtension(filePath).Replace(".", "");
                  Hasil.mimetype = MimeTypeMap.GetMimeType(ExtFile);
 
-                // data is assigned twice; the local holds the same value.
-                var data = Hasil.data = FileFolderHelpers.GetBase64FromFile(filePath);
+                Hasil.data = FileFolderHelpers.GetBase64FromFile(filePath);
 
     
             }
@@ -74,7 +73,7 @@ namespace ChatTelegram
                 string ExtFile = System.IO.Path.GetExtension(url.Split('?')[0]).Replace(".", "");
                 Hasil.mimetype = MimeTypeMap.GetMimeType(ExtFile);
 
-                var data2 = Hasil.data = await FileFolderHelpers.GetBase64FromUrlAsync(url);
+                Hasil.data = await FileFolderHelpers.GetBase64FromUrlAsync(url);
                 return Hasil;
 
 
