@@ -165,17 +165,15 @@ namespace ChatTelegram
                             Step = 6;
                             var cht = Chats[msg.Peer.ID];
 
-                            if (cht is Chat)
+                            if (cht is Chat ct)
                             {
-                                var ct = (Chat)cht;
                                 chat.title = ct.Title;
                                 chat.type = "Group";
                                 chat.participants_count = ct.participants_count;
                             }
-                            else if (cht is ChatForbidden)
+                            else if (cht is ChatForbidden chatForbidden)
                             {
-                                var ct = (ChatForbidden)cht;
-                                chat.title = ct.Title;
+                                chat.title = chatForbidden.Title;
                                 chat.type = "ChatForbidden";
                             }
                         }
@@ -184,22 +182,20 @@ namespace ChatTelegram
                             Step = 7;
                             var cht = dialogs.chats[msg.Peer.ID];
 
-                            if (cht is Channel)
+                            if (cht is Channel chtx)
                             {
                                 Step = 8;
-                                var chtx = (Channel)cht;
                                 chat.title = chtx.Title;
                                 chat.type = "Channel";
                                 chat.participants_count = chtx.participants_count;
                                 chat.access_hash = chtx.access_hash.ToString();
 
                             }
-                            else if (cht is ChannelForbidden)
+                            else if (cht is ChannelForbidden channelForbidden)
                             {
-                                var chtx = (ChannelForbidden)cht;
-                                chat.title = chtx.Title;
+                                chat.title = channelForbidden.Title;
                                 chat.type = "ChannelForbidden";
-                                chat.access_hash = chtx.access_hash.ToString();
+                                chat.access_hash = channelForbidden.access_hash.ToString();
                             }
                         }
                         else
@@ -285,40 +281,37 @@ namespace ChatTelegram
         {
             var Hasil = new RsApi<TL.Message>();
 
-            if (true)
+            if (options == null) options = new MessageSendOptions { isBroadcast = false, taskResult = null, isDelay = false, title = null };
+            string modePesan = "text";
+            if (content is List<string>)
             {
-                if (options == null) options = new MessageSendOptions { isBroadcast = false, taskResult = null, isDelay = false, title = null };
-                string modePesan = "text";
-                if (content is List<string>)
-                {
-                    modePesan = "location";
-                }
-                else if (content is MessageMedia || options.media != null)
-                {
-                    modePesan = "media";
-                }
-
-                switch (modePesan)
-                {
-                    case "text":
-                        {
-                            Hasil = await SendText(To, (string)content, IdAlias: IdAlias);
-                        }
-                        break;
-                    case "location":
-                        {
-                            var latlng = (List<string>)content;
-                            Hasil = await SendLocation(To, string.Join("[-{=||=}-]", latlng), IdAlias: IdAlias);
-                        }
-                        break;
-                    case "media":
-                        {
-                            Hasil = await SendMessageFile(To, urlPath, OriName, options,IdAlias);
-                        }
-                        break;
-                }
-                
+                modePesan = "location";
             }
+            else if (content is MessageMedia || options.media != null)
+            {
+                modePesan = "media";
+            }
+
+            switch (modePesan)
+            {
+                case "text":
+                    {
+                        Hasil = await SendText(To, (string)content, IdAlias: IdAlias);
+                    }
+                    break;
+                case "location":
+                    {
+                        var latlng = (List<string>)content;
+                        Hasil = await SendLocation(To, string.Join("[-{=||=}-]", latlng), IdAlias: IdAlias);
+                    }
+                    break;
+                case "media":
+                    {
+                        Hasil = await SendMessageFile(To, urlPath, OriName, options,IdAlias);
+                    }
+                    break;
+            }
+            
             return Hasil;
         }
 
@@ -327,7 +320,6 @@ namespace ChatTelegram
         {
             int BodyType = 1;
             string HasilReturn = "";
-            string localPath = "";
 
 
             //Download file if media exists
@@ -341,7 +333,7 @@ namespace ChatTelegram
                 filename = $"{photo.id}.jpg";
                 using (var fileStream = System.IO.File.Create(FolderTujuan + "\\" + filename))
                 {
-                    var type = await _client.DownloadFileAsync(photo, fileStream);
+                    await _client.DownloadFileAsync(photo, fileStream);
                     fileStream.Close();
                     BodyType = 3;
 
@@ -398,29 +390,26 @@ namespace ChatTelegram
 
                 }
             }
-            else if (msg.media is MessageMediaContact)
+            else if (msg.media is MessageMediaContact contact)
             {
-                var contact = (MessageMediaContact)msg.media; 
                 BodyType = 12;
                 var Body = contact.vcard;
                 HasilReturn = $"{BodyType}[=<-|++|->=]{Body}";
             }
-            else if (msg.media is MessageMediaVenue)
+            else if (msg.media is MessageMediaVenue venue)
             {
-                var geo = (MessageMediaVenue)msg.media;
                 var MsgLokasi = new Dictionary<string, object> {
-                    { "lat", geo.geo.lat },
-                    { "lng", geo.geo.lon },
-                    { "loc", geo.title+"\n"+geo.address},
+                    { "lat", venue.geo.lat },
+                    { "lng", venue.geo.lon },
+                    { "loc", venue.title+"\n"+venue.address},
                     { "file", null }
                 };
                 BodyType = 9;
                 var Body = Newtonsoft.Json.JsonConvert.SerializeObject(MsgLokasi);
                 HasilReturn = $"{BodyType}[=<-|++|->=]{Body}";
             }
-            else if (msg.media is MessageMediaGeo)
+            else if (msg.media is MessageMediaGeo geo)
             {
-                var geo = (MessageMediaGeo)msg.media;
                 var MsgLokasi = new Dictionary<string, object> {
                     { "lat", geo.geo.lat },
                     { "lng", geo.geo.lon },
@@ -431,12 +420,11 @@ namespace ChatTelegram
                 var Body = Newtonsoft.Json.JsonConvert.SerializeObject(MsgLokasi);
                 HasilReturn = $"{BodyType}[=<-|++|->=]{Body}";
             }
-            else if (msg.media is MessageMediaGeoLive)
+            else if (msg.media is MessageMediaGeoLive liveGeo)
             {
-                var geo = (MessageMediaGeoLive)msg.media;
                 var MsgLokasi = new Dictionary<string, object> {
-                    { "lat", geo.geo.lat },
-                    { "lng", geo.geo.lon },
+                    { "lat", liveGeo.geo.lat },
+                    { "lng", liveGeo.geo.lon },
                     { "loc", ""},
                     { "file", null }
                 };
