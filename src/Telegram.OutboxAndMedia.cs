@@ -69,9 +69,6 @@ namespace ChatTelegram
                     stickerAuthor = options.stickerAuthor,
                     stickerCategories = options.stickerCategories
                 };
-                step = 3;
-                // A missing sendSeen counts as true.
-                var int_sendSeen = options.sendSeen.HasValue == false ? true : options.sendSeen.Value;
                 step = 4;
                 result = await SendMessageFile(To, content, OriName, sendOptions, IdAlias: IdAlias);
             }

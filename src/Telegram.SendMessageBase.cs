@@ -28,7 +28,7 @@ namespace ChatTelegram
             // Marked as an error by the catch when any step throws.
             RsApi<TL.Message> result = new RsApi<TL.Message>();
             // Incremented before each stage so the logged value names the stage that failed: 1
-            // defaults the options, 2 copies them, 3 resolves sendSeen, 4 sends.
+            // defaults the options, 2 copies them, 3 sends.
             int step = 0;
             try
             {
@@ -57,11 +57,6 @@ namespace ChatTelegram
                 };
 
                 step++;
-                // A null sendSeen counts as true. The resolved value is not passed to any send
-                // call below.
-                var sendSeen = options.sendSeen == null ? true : options.sendSeen;
-
-                step++;
                 // The media check runs before isLocation, so media content is sent as media even
                 // when isLocation is true. Media is sent from urlPath and OriName, not from
                 // content.
@@ -77,9 +72,6 @@ namespace ChatTelegram
                 {
                     result = await SendText(To, content, IdAlias: IdAlias ?? opt.quotedMessageId);
                 }
-
-                opt = null;
-                sendSeen = null;
             }
             catch (Exception ex)
             {
