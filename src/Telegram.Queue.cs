@@ -79,7 +79,7 @@ namespace ChatTelegram
                                 // example, "abc.pdf" becomes "{BaseUrl}file/abc.pdf", and the
                                 // original name is kept for display.
                                 files.Add(new ObsalinFile() { Filename = url + d.Filename, Caption = "", Name = d.OriginalName });
-                                filenames.Add(d.OriginalName == "" || d.OriginalName != null ? "[-|<=telegram=>|-]" : "[-|<=telegram=>|-]");
+                                filenames.Add("[-|<=telegram=>|-]");
                             }
                         }
                         // Recipient used by every send below. It is built from the phone value as
@@ -99,13 +99,12 @@ namespace ChatTelegram
 
                         else
                         {
-                            var botpressCloud = r;
-                            if (botpressCloud.Source == "BotpressCloud")
+                            if (r.Source == "BotpressCloud")
                             {
                                 // Chatbot replies carry a JSON payload in the message body. Its
                                 // "type" field selects one of the branches below, and an unknown
                                 // type sends nothing.
-                                var botData = JsonConvert.DeserializeObject<BotCloudWebhook>(botpressCloud.Data.Body);
+                                var botData = JsonConvert.DeserializeObject<BotCloudWebhook>(r.Data.Body);
                                 if (botData != null && botData.payload != null)
                                 {
                                     // Only the bot name is read from this account. If no account
@@ -137,9 +136,8 @@ namespace ChatTelegram
                                             {
                                                 MessageSendOptions mso = new(null);
 
-                                                MessageMedia file = new MessageMedia();
                                                 string filename = botData.payload.imageUrl.ToString();
-                                                file = await new MessageMedia().fromUrl(filename, null, "");
+                                                MessageMedia file = await new MessageMedia().fromUrl(filename, null, "");
                                                 step = 19;
                                                 // The top-level MIME type picks the send options;
                                                 // for example, "image/png" gives "image". Any type
@@ -202,9 +200,8 @@ namespace ChatTelegram
                                             {
                                                 MessageSendOptions mso = new(null);
 
-                                                MessageMedia file = new MessageMedia();
                                                 string filename = botData.payload.audioUrl.ToString();
-                                                file = await new MessageMedia().fromUrl(filename, null, "");
+                                                MessageMedia file = await new MessageMedia().fromUrl(filename, null, "");
                                                 step = 19;
                                                 string AttachmentType = file.mimetype.Split("/")[0];
                                                 switch (AttachmentType)
@@ -253,9 +250,8 @@ namespace ChatTelegram
                                             if (botData.payload.videoUrl != null)
                                             {
                                                 MessageSendOptions mso = new(null);
-                                                MessageMedia file = new MessageMedia();
                                                 string filename = botData.payload.videoUrl.ToString();
-                                                file = await new MessageMedia().fromUrl(filename, null, "");
+                                                MessageMedia file = await new MessageMedia().fromUrl(filename, null, "");
                                                 step = 19;
                                                 string AttachmentType = file.mimetype.Split("/")[0];
                                                 switch (AttachmentType)
@@ -307,10 +303,9 @@ namespace ChatTelegram
                                             {
                                                 MessageSendOptions mso = new(null);
 
-                                                MessageMedia file = new MessageMedia();
                                                 string filename = botData.payload.fileUrl.ToString();
                                                 string title = botData.payload.title.ToString();
-                                                file = await new MessageMedia().fromUrl(filename, null, "");
+                                                MessageMedia file = await new MessageMedia().fromUrl(filename, null, "");
                                                 step = 19;
                                                 string AttachmentType = file.mimetype.Split("/")[0];
                                                 switch (AttachmentType)
@@ -398,9 +393,8 @@ namespace ChatTelegram
                                             {
                                                 MessageSendOptions mso = new(null);
 
-                                                MessageMedia file = new MessageMedia();
                                                 string filename = botData.payload.imageUrl.ToString();
-                                                file = await new MessageMedia().fromUrl(filename, null, "");
+                                                MessageMedia file = await new MessageMedia().fromUrl(filename, null, "");
                                                 step = 19;
                                                 string AttachmentType = file.mimetype.Split("/")[0];
                                                 switch (AttachmentType)
@@ -510,20 +504,20 @@ namespace ChatTelegram
                                 // when there is text. dariCRM is true only for the "OutboxCRM"
                                 // source.
                                 if (campaignResult.Body != "")
-                                    ListPsnRbt.Add(new ListRabbit() { IdTo = r.ToId, IdFrom = r.Detail.ProcessBy.ToString(), IdAgent = r.Detail.Note == null ? "0" : r.Detail.Note, IdPesan = campaign.Id, Pesan = campaignResult.Body == "" ? filenames.FirstOrDefault() : campaignResult.Body, dariCRM = r.Source == "OutboxCRM" ? true : false });
+                                    ListPsnRbt.Add(new ListRabbit() { IdTo = r.ToId, IdFrom = r.Detail.ProcessBy.ToString(), IdAgent = r.Detail.Note == null ? "0" : r.Detail.Note, IdPesan = campaign.Id, Pesan = campaignResult.Body == "" ? filenames.FirstOrDefault() : campaignResult.Body, dariCRM = r.Source == "OutboxCRM" });
 
                                 if (campaignResult.Body != "")
                                 {
                                     step = 14;
                                     // BodyType Audio sends the body with the audio flag set. The
                                     // message name is passed along for the send.
-                                    var post = await sendMessageBase(ID, campaignResult.Body, null, null, campaign.Id, 0, campaignResult.ProcessBy, "", campaignResult.BodyType == CampaignResultBodyType.Audio ? true : false, r.Data.Name);
+                                    var post = await sendMessageBase(ID, campaignResult.Body, null, null, campaign.Id, 0, campaignResult.ProcessBy, "", campaignResult.BodyType == CampaignResultBodyType.Audio, r.Data.Name);
                                     if (!post.IsError)
                                     {
                                         var source = "inbox";
                                         // The CRM is told about the message only after a
                                         // successful send, and the same audio flag is passed on.
-                                        RabbitAccountCRM(ID.ExtId, r, Account, campaign.Id, post, source, campaignResult.BodyType == CampaignResultBodyType.Audio ? true : false);
+                                        RabbitAccountCRM(ID.ExtId, r, Account, campaign.Id, post, source, campaignResult.BodyType == CampaignResultBodyType.Audio);
                                         Logger.Information($"Send message to: {r.ToName ?? r.ToId} - {campaignResult.Body}");
                                     }
                                     step = 16;
@@ -537,17 +531,17 @@ namespace ChatTelegram
                                 MessageSendOptions obsaLinPersonalMessageSendOptions = new(null);
                                 // Attachments are sent only when the body is empty at this point,
                                 // which always holds after the text step above.
-                                if (files.Count() > 0 && campaignResult.Body == "")
+                                if (files.Count > 0 && campaignResult.Body == "")
                                 {
                                     // The queue record uses the first pending file name as its
                                     // message text.
-                                    ListPsnRbt.Add(new ListRabbit() { IdTo = r.ToId, IdFrom = r.Detail.ProcessBy.ToString(), IdAgent = r.Detail.Note == null ? "0" : r.Detail.Note, IdPesan = campaign.Id, Pesan = filenames.FirstOrDefault(), dariCRM = r.Source == "OutboxCRM" ? true : false });
+                                    ListPsnRbt.Add(new ListRabbit() { IdTo = r.ToId, IdFrom = r.Detail.ProcessBy.ToString(), IdAgent = r.Detail.Note == null ? "0" : r.Detail.Note, IdPesan = campaign.Id, Pesan = filenames.FirstOrDefault(), dariCRM = r.Source == "OutboxCRM" });
                                     step = 17;
                                     foreach (ObsalinFile f in files)
                                     {
                                         step = 18;
                                         obsaLinPersonalMessageSendOptions = new(null);
-                                        MessageMedia murl = new MessageMedia();
+                                        MessageMedia murl;
                                         if (StringHelper.Left(f.Filename.ToLower(), 4) == "http")
                                         {
                                             murl =
@@ -562,8 +556,7 @@ namespace ChatTelegram
 
                                         // Same MIME-based option rules as the chatbot branches,
                                         // applied to each attachment.
-                                        string[] AttachmentTypeRaw = murl.mimetype.Split("/");
-                                        String AttachmentType = AttachmentTypeRaw[0];
+                                        string AttachmentType = murl.mimetype.Split("/")[0];
                                         switch (AttachmentType)
                                         {
                                             case "image":
