@@ -3,7 +3,6 @@ using ChatManagerShared;
 using MimeTypes;
 using Newtonsoft.Json;
 using Serilog;
-using Serilog.Extensions.Logging;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
@@ -95,7 +94,6 @@ namespace ChatTelegram
         {
             long user_id = 0;
             var step = 0;
-            var localPath = $"{PathSessions}{Account.Code}-{Account.Id}.session";
             try
             {
                 step = 1;
@@ -231,7 +229,6 @@ namespace ChatTelegram
                                     {
                                         step = 25;
                                         var caption = "";
-                                        var kontak = Users.Where(s => s.Value == user);
                                         if (msg.flags.HasFlag(Message.Flags.has_media))
                                         {
                                             if (msg.media is MessageMediaPhoto)
@@ -459,7 +456,6 @@ namespace ChatTelegram
             {
                 Logger = GetSerilogsPlugin("Telegram", account.Name);
                 step = 1;
-                var logFactory = new SerilogLoggerFactory(Logger);
                 Helpers.Log = (l, s) => Debug.WriteLine(s);
                 ChatSessions chatSession = JsonConvert.DeserializeObject<ChatM.ChatSessions>(telegramSession);
 
