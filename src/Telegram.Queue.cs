@@ -364,7 +364,7 @@ namespace ChatTelegram
                                                     // example, title "Shoes", subtitle "Red" and a URL
                                                     // give "- Shoes\nRed\n<url>\n". A null title,
                                                     // subtitle or image URL throws.
-                                                    TextCarousel2 = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n" + "";
+                                                    TextCarousel2 = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n";
                                                     // A newline is added only between blocks, never
                                                     // before the first one.
                                                     TextCarousel += TextCarousel == "" ? TextCarousel2 : ("\n" + TextCarousel2);
