@@ -10,7 +10,7 @@ using static ChatTelegram.Tests.TestHost;
 
 namespace ChatTelegram.Tests
 {
-    /// <summary>One test for each job in GAPS.md, through ChatPlugin and Telegram as the host joins them.</summary>
+    /// <summary>One test for each job of the plug-in, through ChatPlugin and Telegram as the host joins them.</summary>
     public class JobTests
     {
         private static Telegram Tele => ChatPlugin.lstTele[Shop.Id.ToString()];
