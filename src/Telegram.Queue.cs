@@ -357,17 +357,17 @@ namespace ChatTelegram
                                             if (botData.payload.items != null)
                                             {
                                                 string TextCarousel = "";
-                                                string TextCarousel2 = "";
+                                                string TextItem = "";
                                                 foreach (var item in botData.payload.items)
                                                 {
                                                     // Each carousel item becomes a block of lines. For
                                                     // example, title "Shoes", subtitle "Red" and a URL
                                                     // give "- Shoes\nRed\n<url>\n". A null title,
                                                     // subtitle or image URL throws.
-                                                    TextCarousel2 = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n";
+                                                    TextItem = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n";
                                                     // A newline is added only between blocks, never
                                                     // before the first one.
-                                                    TextCarousel += TextCarousel == "" ? TextCarousel2 : ("\n" + TextCarousel2);
+                                                    TextCarousel += TextCarousel == "" ? TextItem : ("\n" + TextItem);
                                                 }
 
                                                 // An empty item list sends nothing.
@@ -464,22 +464,22 @@ namespace ChatTelegram
                                         case "choice":
                                             if (botData.payload.options != null)
                                             {
-                                                string carousel = "";
-                                                string carousel2 = "";
+                                                string TextOptions = "";
+                                                string TextOption = "";
                                                 foreach (var option in botData.payload.options)
                                                 {
                                                     // Each option shows its label, then an indented line
                                                     // with the value the contact should type, for
                                                     // example "- Yes\n    ketik \"1\"".
-                                                    carousel2 = "- " + option.label.ToString() + "\n    ketik \"" + option.value.ToString() + "\"";
-                                                    carousel += carousel == "" ? carousel2 : ("\n" + carousel2);
+                                                    TextOption = "- " + option.label.ToString() + "\n    ketik \"" + option.value.ToString() + "\"";
+                                                    TextOptions += TextOptions == "" ? TextOption : ("\n" + TextOption);
                                                 }
 
-                                                if (carousel != "")
+                                                if (TextOptions != "")
                                                 {
                                                     // The prompt text goes on the first line and the
                                                     // options follow. A null payload text throws here.
-                                                    lastPost = await sendMessageBase(ID, account.BotName + ": " + botData.payload.text.ToString() + "\n" + carousel, null, null, 0, 0, campaignResult.ProcessBy);
+                                                    lastPost = await sendMessageBase(ID, account.BotName + ": " + botData.payload.text.ToString() + "\n" + TextOptions, null, null, 0, 0, campaignResult.ProcessBy);
 
                                                     if (!lastPost.IsError)
                                                     {
