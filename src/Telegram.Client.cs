@@ -318,7 +318,7 @@ namespace ChatTelegram
         
         public async Task<string> ProcessFile(TL.Message msg)
         {
-            int BodyType = 1;
+            int BodyType = (int)CampaignResultBodyType.Text;
             string HasilReturn = "";
 
 
@@ -370,7 +370,7 @@ namespace ChatTelegram
                     }
                     else if (lAudio.FirstOrDefault(ext => (document.mime_type.ToLower().EndsWith(ext))) != null)
                     {
-                        BodyType = 2;
+                        BodyType = (int)CampaignResultBodyType.Audio;
                     }
                     else
                     {

@@ -347,13 +347,13 @@ namespace ChatTelegram
                 ["AccountId"] = account.Id,
                 ["User"] = new NbUser(user.id, user.access_hash, user.first_name, user.last_name, user.username, user.phone),
                 ["MessageId"] = msg.ID,
-                ["BodyType"] = 1,
+                ["BodyType"] = (int)CampaignResultBodyType.Text,
                 ["Body"] = msg.message
             };
             if (msg.flags.HasFlag(TL.Message.Flags.has_media))
             {
                 var media = (await ProcessFile(msg)).Split("[=<-|++|->=]");
-                Hasil["BodyType"] = media.Length > 1 ? int.Parse(media[0]) : 1;
+                Hasil["BodyType"] = media.Length > 1 ? int.Parse(media[0]) : (int)CampaignResultBodyType.Text;
                 Hasil["Body"] = media.Length > 1 ? media[1] : "";
                 Hasil["Caption"] = msg.message;
             }
