@@ -70,7 +70,7 @@ namespace ChatTelegram.Tests
             item.Data.Name = asked.id.ToString();
             ChatM.MsgQueues.Add(item);
             var text = Received(m => m.message == "Here is the invoice");
-            var file = Received(m => m.media is MessageMediaDocument { document.Filename: var name } && name.EndsWith("invoice.pdf"));
+            var file = Received(m => m.media is MessageMediaDocument { document.Filename: string name } && name.EndsWith("invoice.pdf"));
             Assert.True(file.id > text.id);
             foreach (var sent in new[] { text, file })
             {
