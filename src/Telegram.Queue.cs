@@ -35,7 +35,6 @@ namespace ChatTelegram
                     return;
 
                 {
-                    List<RabbitMsg> rListMsg = new List<RabbitMsg>();
                     step = 2;
                     // Only entries for this channel (ToolId) and this account (ProcessBy) are
                     // taken. ToList makes a snapshot, so removing items from MsgQueues inside the
@@ -63,7 +62,6 @@ namespace ChatTelegram
                         List<ObsalinFile> files = new List<ObsalinFile>();
                         step = 6;
 
-                        var AttachedExists = new List<string>();
                         List<string> filenames = new List<string>();
                         if (!string.IsNullOrEmpty
                             (campaign.Attachment))
